@@ -16,7 +16,7 @@ namespace PochittoQR
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            e.Graphics.Clear(Parent == null ? BackColor : Parent.BackColor);
+            e.Graphics.Clear(Parent.BackColor);
             int diameter = Radius * 2;
             using (var path = new GraphicsPath())
             using (var brush = new SolidBrush(BackColor))
