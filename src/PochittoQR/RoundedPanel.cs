@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -17,7 +18,7 @@ namespace PochittoQR
         protected override void OnPaintBackground(PaintEventArgs e)
         {
             e.Graphics.Clear(Parent.BackColor);
-            int diameter = Radius * 2;
+            int diameter = Math.Max(1, Radius * 2);
             using (var path = new GraphicsPath())
             using (var brush = new SolidBrush(BackColor))
             {

@@ -42,6 +42,12 @@ namespace PochittoQR.Tests
             Assert.Equal("QRコードを探しています", Field<Label>("statusTitle").Text);
             Assert.True(Field<NotifyIcon>("trayIcon").Visible);
             Assert.True(Pump(() => Field<Timer>("scanTimer").Enabled));
+            using (var square = new RoundedPanel { Parent = form, BackColor = Color.White, Size = new Size(40, 20) })
+            using (var bitmap = new Bitmap(40, 20))
+            {
+                square.DrawToBitmap(bitmap, square.ClientRectangle);
+                Assert.Equal(square.BackColor.ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+            }
         }
 
         [Fact]
