@@ -291,7 +291,7 @@ namespace PochittoQR
         private void LayoutControls()
         {
             headerPanel.Bounds = new Rectangle(12, 12, ClientSize.Width - 24, 56);
-            closeButton.Location = new Point(headerPanel.Width - closeButton.Width - HtLeft, HtLeft);
+            closeButton.Location = new Point(headerPanel.Width - closeButton.Width - 10, 10);
             int panelHeight = resultPanel.Visible ? 140 : 86;
             var card = new Rectangle(12, ClientSize.Height - panelHeight - 12, ClientSize.Width - 24, panelHeight);
             statusPanel.Bounds = card;
