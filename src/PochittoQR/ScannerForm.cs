@@ -331,8 +331,7 @@ namespace PochittoQR
                 if (rectangle.Width < 40 || rectangle.Height < 40) return;
                 bitmap = new Bitmap(rectangle.Width, rectangle.Height, PixelFormat.Format32bppArgb);
                 using (var graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(rectangle.Location, Point.Empty, rectangle.Size, CopyPixelOperation.SourceCopy);
-                var captured = bitmap;
-                var result = await Task.Run(() => DecodeQr(captured));
+                var result = await Task.Run(() => DecodeQr(bitmap));
                 if (result != null && !string.IsNullOrWhiteSpace(result.Text)) ShowResult(result.Text.Trim());
             }
             catch
