@@ -103,9 +103,9 @@ namespace PochittoQR
             Controls.Add(resultPanel);
 
             scanTimer = new Timer { Interval = 520 };
-            scanTimer.Tick += async (e, x) => await ScanOnceAsync();
+            scanTimer.Tick += async (sender, e) => await ScanOnceAsync();
             animationTimer = new Timer { Interval = 28 };
-            animationTimer.Tick += (e, x) =>
+            animationTimer.Tick += (sender, e) =>
             {
                 var rectangle = GetScanRectangle();
                 scanLine = (scanLine + 3) % Math.Max(1, rectangle.Height - 16);
@@ -113,29 +113,29 @@ namespace PochittoQR
             };
 
             trayScanToggle = new ToolStripMenuItem("読み取りを一時停止");
-            trayScanToggle.Click += (e, x) => ToggleScanning();
+            trayScanToggle.Click += (sender, e) => ToggleScanning();
             trayStartup = new ToolStripMenuItem("Windows起動時に常駐") { CheckOnClick = true, Checked = IsStartupEnabled() };
-            trayStartup.Click += (e, x) => SetStartupEnabled(trayStartup.Checked);
+            trayStartup.Click += (sender, e) => SetStartupEnabled(trayStartup.Checked);
             var trayMenu = new ContextMenuStrip();
-            trayMenu.Items.Add("スキャナーを表示（Ctrl + Shift + Q）", null, (e, x) => ShowScanner());
+            trayMenu.Items.Add("スキャナーを表示（Ctrl + Shift + Q）", null, (sender, e) => ShowScanner());
             trayMenu.Items.Add(trayScanToggle);
             trayMenu.Items.Add(trayStartup);
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add("終了", null, (e, x) => ExitApplication());
+            trayMenu.Items.Add("終了", null, (sender, e) => ExitApplication());
             trayIcon = new NotifyIcon { Text = "PochittoQR — 画面のQRを読み取る", Icon = Icon, Visible = true, ContextMenuStrip = trayMenu };
-            trayIcon.DoubleClick += (e, x) => ShowScanner();
+            trayIcon.DoubleClick += (sender, e) => ShowScanner();
 
             headerPanel.MouseDown += BeginWindowDrag;
             foreach (Control child in headerPanel.Controls)
             {
                 if (!(child is Button)) child.MouseDown += BeginWindowDrag;
             }
-            openButton.Click += (e, x) => OpenCurrentResult();
-            copyButton.Click += (e, x) => CopyCurrentResult();
-            againButton.Click += (e, x) => ResumeScanning();
-            closeButton.Click += (e, x) => HideScanner();
-            Resize += (e, x) => { LayoutControls(); Invalidate(); };
-            Shown += (e, x) =>
+            openButton.Click += (sender, e) => OpenCurrentResult();
+            copyButton.Click += (sender, e) => CopyCurrentResult();
+            againButton.Click += (sender, e) => ResumeScanning();
+            closeButton.Click += (sender, e) => HideScanner();
+            Resize += (sender, e) => { LayoutControls(); Invalidate(); };
+            Shown += (sender, e) =>
             {
                 LayoutControls();
                 SetWindowDisplayAffinity(Handle, WdaExcludeFromCapture);
@@ -238,7 +238,7 @@ namespace PochittoQR
             var pause = CreateButton("一時停止", SurfaceRaised, Ink, 86, 38);
             pause.Name = "PauseButton";
             pause.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            pause.Click += (e, x) => ToggleScanning();
+            pause.Click += (sender, e) => ToggleScanning();
             panel.Controls.Add(icon);
             panel.Controls.Add(title);
             panel.Controls.Add(detail);
